@@ -1,0 +1,154 @@
+namespace BelveNex.Plugins.OCR.Runtime.Activities.Image;
+
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+
+using BelveNex.Plugins;
+using BelveNex.Plugins.Runtime;
+using BelveNex.Plugins.Types;
+using BelveNex.Plugins.Types.Credentials;
+using BelveNex.Plugins.OCR.Actions;
+using BelveNex.Plugins.OCR.Binders.Image;
+using ImageManager = BelveNex.Utilities.v11.ImageManager;
+using Ie = System.UnauthorizedAccessException;
+using R = BelveNex.Resources.Plugins.OCR.R;
+
+[ActivityRuntime(Executes = typeof(BelveNex.Plugins.OCR.Activities.Image.ConvertActivity))]
+public class ConvertRuntime : ImageRuntime
+{
+   protected override void ExecuteStep(ExecuteArgs args)
+   {
+      var b = (ConvertBinder) args.Binder;
+      var ds = b.Dataset;
+      var dss = !string.IsNullOrEmpty(ds) ? new DataSet(new[] { "Source", "Destination", "Result", "Message" }) : null;
+      var n = 0;
+      var s = b.RSourceImage;
+      var d = b.RDestinationImage;
+      s = GetInputSourcePath(s);
+      d = GetOutputDestinationPath(d);
+      var files = GetFileList(s, b);
+      n = files.Count;
+
+      if (n == 0) { Muffle(() => { throw new ActivityException(ImageErrors.NoFileFound, R.NoFilefound_f); }); }
+
+      Progress = 30;
+
+      try
+      {
+         foreach (var file in files)
+         {
+            if (IsTaskAborting) throw new AmAbortException();
+            
+            Progress = 45;
+            
+            var fileConstruct = new FileConstruct
+            {
+               Result = 0,
+               IsDirectory = false,
+               Source = file,
+               Destination = GenerateOutputFileName(s, file, d, b.PreserveFolderStructure)
+            };
+            
+            CheckFileOptions(b, fileConstruct);
+            
+            if (fileConstruct.Result == 0)
+            {
+               Bitmap img = null;
+               
+               try
+               {
+                  img = (Bitmap)Image.FromFile(fileConstruct.Source);
+
+                  ImageManager.OrientImage(img);
+
+                  Progress = 55;
+
+                  if (img != null)
+                  {
+                     var dest = string.Empty;
+                     switch (b.ConvertType)
+                     {
+                        case ConvertType.Bmp:
+                           dest = Path.ChangeExtension(fileConstruct.Destination, ".bmp");
+                           Log(R.ActivityConvertingImage, fileConstruct.Source, dest);
+                           img.Save(dest, ImageFormat.Bmp);
+                           break;
+                        case ConvertType.Gif:
+                           dest = Path.ChangeExtension(fileConstruct.Destination, ".gif");
+                           Log(R.ActivityConvertingImage, fileConstruct.Source, dest);
+                           img.Save(dest, ImageFormat.Gif);
+                           break;
+                        case ConvertType.Jpeg:
+                           dest = Path.ChangeExtension(fileConstruct.Destination, ".jpeg");
+                           Log(R.ActivityConvertingImage, fileConstruct.Source, dest);
+                           img.Save(dest, ImageFormat.Jpeg);
+                           break;
+                        case ConvertType.Png:
+                           dest = Path.ChangeExtension(fileConstruct.Destination, ".png");
+                           Log(R.ActivityConvertingImage, fileConstruct.Source, dest);
+                           img.Save(dest, ImageFormat.Png);
+                           break;
+                        case ConvertType.Tiff:
+                           dest = Path.ChangeExtension(fileConstruct.Destination, ".tiff");
+                           Log(R.ActivityConvertingImage, fileConstruct.Source, dest);
+                           img.Save(dest, ImageFormat.Tiff);
+                           break;
+                        default:
+                           dest = Path.ChangeExtension(fileConstruct.Destination, ".bmp");
+                           Log(R.ActivityConvertingImage, fileConstruct.Source, dest);
+                           img.Save(dest, ImageFormat.Bmp);
+                           break;
+                     }
+                  }
+                  else
+                  {
+                     Muffle(() => { throw new ActivityException(ImageErrors.NoFileFound, R.ImangeFilenotExist_f); });
+                  }
+               }
+               catch (Ie e)
+               {
+                  Muffle(() => { throw new ActivityException(ImageErrors.NoFileFound, e.Message); });
+               }
+               catch (Exception ex)
+               {
+                  // System.OutOfMemoryException is subclass of System.Exception and out of memory occurs when there are invalid dimension in image width/height source.
+                  if (ex.Message.Equals("Out of memory.", StringComparison.InvariantCulture))
+                  {
+                     Muffle(() => { throw new ActivityException(ImageErrors.NoImage, R.ImageNotValid_f, fileConstruct.Source); });
+                  }
+                  else
+                  {
+                     Muffle(() => { throw new ActivityException(ImageErrors.ImageFailed, R.ImageFailed_f, ex.Message); });
+                  }
+               }
+               finally
+               {
+                  img?.Dispose();
+               }
+
+               PumpMessages();
+
+               if (File.Exists(fileConstruct.Destination))
+               {
+                  if (b.ResetArchiveFlag) { ToggleFileAttribute(fileConstruct.Destination, FileAttributes.Archive); }
+               }
+            }
+
+            if (!string.IsNullOrEmpty(ds)) { dss.Rows.Add(dss.CreateRow(new object[] { fileConstruct.Source, fileConstruct.Destination, fileConstruct.Result, fileConstruct.Error })); }
+            
+            Progress = 85;
+         }
+            
+         Progress = 90;
+
+         if (!string.IsNullOrEmpty(ds)) { CreateDataset(ds, dss); }
+      }
+      catch (AmAbortException) { throw; }
+      catch (BelveNexException) { throw; }
+      catch (Exception err) { throw new ActivityException(ImageErrors.ErrorFileSystemFailed, R.ErrorFileSystemFailed_f, err.Message); }
+
+      Progress = 95;
+   }
+}
