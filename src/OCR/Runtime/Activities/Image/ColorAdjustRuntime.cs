@@ -8,7 +8,6 @@ using System.IO;
 using BelveNex.Plugins;
 using BelveNex.Plugins.Runtime;
 using BelveNex.Plugins.Types;
-using BelveNex.Plugins.Types.Credentials;
 using BelveNex.Plugins.OCR.Actions;
 using BelveNex.Plugins.OCR.Binders.Image;
 using BelveNex.Plugins.OCR.ImageClient;

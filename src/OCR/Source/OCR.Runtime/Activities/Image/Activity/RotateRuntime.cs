@@ -2,14 +2,12 @@ using System;
 using System.IO;
 using System.Drawing;
 using System.Collections.Generic;
-using BelveNex.Utilities.v11.OperatingSystem;
 using BelveNex.Plugins.Runtime;
 using BelveNex.Plugins.Types;
 using BelveNex.Plugins.OCR.Actions;
 using BelveNex.Plugins.OCR.Binders.Image;
 using BelveNex.Plugins.OCR.Activities.Image;
 using BelveNex.Resources.Plugins.OCR;
-using BelveNex.Plugins.OCR.IO;
 using BelveNex.Plugins.OCR.ImageClient;
 using BelveNex.Utilities.v11;
 

@@ -1,0 +1,6 @@
+using BelveNex.Plugins.OCR.Binders.Image;
+
+namespace BelveNex.Plugins.OCR.Activities.Image
+{
+    public class ConvertActivity : Activity<ConvertBinder> { }
+}
