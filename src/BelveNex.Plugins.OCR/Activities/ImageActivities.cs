@@ -15,4 +15,10 @@ namespace BelveNex.Plugins.OCR.Activities.Image
     public class MergeActivity : Activity<MergeBinder> { }
 
     public class InsertActivity : Activity<InsertBinder> { }
+
+    public class FilterActivity : Activity<FilterBinder> { }
+
+    public class ColorAdjustActivity : Activity<ColorAdjustBinder> { }
+
+    public class ImageRecognizeActivity : Activity<ImageRecognizeBinder> { }
 }

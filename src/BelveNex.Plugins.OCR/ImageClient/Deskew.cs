@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Imaging;
-using System.Runtime.InteropServices;
 
 namespace BelveNex.Plugins.OCR.ImageClient
 {
@@ -50,14 +48,7 @@ namespace BelveNex.Plugins.OCR.ImageClient
         private List<Point> LowerEdges()
         {
             int width = image.Width, height = image.Height;
-            var pixels = new int[width * height];
-            using (var copy = new Bitmap(image))
-            {
-                BitmapData data = copy.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-                for (int y = 0; y < height; y++)
-                    Marshal.Copy(data.Scan0 + y * data.Stride, pixels, y * width, width);
-                copy.UnlockBits(data);
-            }
+            int[] pixels = ImageClient.ReadPixels(image);
             Func<int, bool> dark = argb => ((argb >> 16 & 0xFF) * 299 + (argb >> 8 & 0xFF) * 587 + (argb & 0xFF) * 114) / 1000 < 128;
             var edges = new List<Point>();
             for (int y = 0; y < height - 1; y++)

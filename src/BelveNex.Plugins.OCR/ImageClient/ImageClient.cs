@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Runtime.InteropServices;
 using BelveNex.Plugins.OCR.Binders.Image;
 
 namespace BelveNex.Plugins.OCR.ImageClient
@@ -168,6 +169,100 @@ namespace BelveNex.Plugins.OCR.ImageClient
                     return new Point((page.Width - item.Width) / 2 + overlay.PadX, (page.Height - item.Height) / 2 + overlay.PadY);
                 default: return new Point(overlay.X, overlay.Y);
             }
+        }
+    
+        /// <summary>Grey where the saturation is 0: each pixel's HSL saturation set to that percentage.</summary>
+        public static Bitmap GrayscaleBySaturation(Bitmap image, int saturation)
+        {
+            return MapHsl(image, (h, s, l) => (h, saturation / 100.0, l));
+        }
+
+        /// <summary>The hue turned by that many degrees, the saturation and brightness moved by those percentages.</summary>
+        public static Bitmap HSB(Bitmap image, int hue, int saturation, int brightness)
+        {
+            return MapHsl(image, (h, s, l) => (h + hue, s + saturation / 100.0, l + brightness / 100.0));
+        }
+
+        public static Bitmap Invert(Bitmap image, bool invertAlpha)
+        {
+            int mask = invertAlpha ? -1 : 0x00FFFFFF;
+            int[] pixels = ReadPixels(image);
+            for (int i = 0; i < pixels.Length; i++)
+                pixels[i] ^= mask;
+            return WritePixels(pixels, image.Width, image.Height);
+        }
+
+        /// <summary>
+        /// Where the needle first stands in the haystack (row by row), each colour channel allowed to differ by
+        /// that share (0 to 1) of its range; Rectangle.Empty where it stands nowhere.
+        /// </summary>
+        public static Rectangle SearchBitmap(Bitmap needle, Bitmap haystack, double tolerance)
+        {
+            int[] small = ReadPixels(needle), large = ReadPixels(haystack);
+            int w = needle.Width, h = needle.Height, width = haystack.Width, allowed = (int)(tolerance * 255);
+            for (int top = 0; top + h <= haystack.Height; top++)
+                for (int left = 0; left + w <= width; left++)
+                {
+                    bool found = true;
+                    for (int y = 0; found && y < h; y++)
+                        for (int x = 0; found && x < w; x++)
+                        {
+                            int a = small[y * w + x], b = large[(top + y) * width + left + x];
+                            for (int shift = 0; found && shift < 24; shift += 8)
+                                found = Math.Abs((a >> shift & 0xFF) - (b >> shift & 0xFF)) <= allowed;
+                        }
+                    if (found)
+                        return new Rectangle(left, top, w, h);
+                }
+            return Rectangle.Empty;
+        }
+
+        /// <summary>The bitmap's pixels as 32-bit ARGB values, row by row.</summary>
+        internal static int[] ReadPixels(Bitmap image)
+        {
+            int width = image.Width, height = image.Height;
+            var pixels = new int[width * height];
+            using (var copy = new Bitmap(image))
+            {
+                BitmapData data = copy.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                for (int y = 0; y < height; y++)
+                    Marshal.Copy(data.Scan0 + y * data.Stride, pixels, y * width, width);
+                copy.UnlockBits(data);
+            }
+            return pixels;
+        }
+
+        internal static Bitmap WritePixels(int[] pixels, int width, int height)
+        {
+            var result = new Bitmap(width, height, PixelFormat.Format32bppArgb);
+            BitmapData data = result.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+            for (int y = 0; y < height; y++)
+                Marshal.Copy(pixels, y * width, data.Scan0 + y * data.Stride, width);
+            result.UnlockBits(data);
+            return result;
+        }
+
+        /// <summary>Each pixel through HSL: hue in degrees, saturation and lightness 0 to 1 (clamped), alpha kept.</summary>
+        private static Bitmap MapHsl(Bitmap image, Func<double, double, double, (double, double, double)> map)
+        {
+            int[] pixels = ReadPixels(image);
+            for (int i = 0; i < pixels.Length; i++)
+            {
+                Color c = Color.FromArgb(pixels[i]);
+                var (h, s, l) = map(c.GetHue(), c.GetSaturation(), c.GetBrightness());
+                h = ((h % 360) + 360) % 360;
+                s = Math.Max(0, Math.Min(1, s));
+                l = Math.Max(0, Math.Min(1, l));
+                double q = l < 0.5 ? l * (1 + s) : l + s - l * s, p = 2 * l - q;
+                Func<double, int> channel = t =>
+                {
+                    t = (t + 1) % 1;
+                    double v = t < 1 / 6.0 ? p + (q - p) * 6 * t : t < 0.5 ? q : t < 2 / 3.0 ? p + (q - p) * (2 / 3.0 - t) * 6 : p;
+                    return (int)Math.Round(v * 255);
+                };
+                pixels[i] = Color.FromArgb(c.A, channel(h / 360 + 1 / 3.0), channel(h / 360), channel(h / 360 - 1 / 3.0)).ToArgb();
+            }
+            return WritePixels(pixels, image.Width, image.Height);
         }
     }
 }

@@ -2,7 +2,6 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image;
 
 using System;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 
 using BelveNex.Plugins;

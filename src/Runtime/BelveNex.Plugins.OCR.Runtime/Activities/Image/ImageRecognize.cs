@@ -54,6 +54,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                 foreach (var file in listOfFiles)
                 {
                     if (IsTaskAborting) throw new Plugins.Runtime.AmAbortException();
+                    isFound = "False"; outputX = string.Empty; outputY = string.Empty;
 
                     Progress = 45;
 
