@@ -21,4 +21,6 @@ namespace BelveNex.Plugins.OCR.Activities.Image
     public class ColorAdjustActivity : Activity<ColorAdjustBinder> { }
 
     public class ImageRecognizeActivity : Activity<ImageRecognizeBinder> { }
+
+    public class CaptureScreenActivity : Activity<CaptureScreenBinder> { }
 }
