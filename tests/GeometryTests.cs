@@ -24,12 +24,8 @@ namespace OCR.Tests
             });
         }
 
-        private T Files<T>(T binder, string source, string destination) where T : FileOptionsFilterBinder
-        {
-            binder.SourceImage = Path.Combine(dir, source);
-            binder.DestinationImage = Path.Combine(dir, destination);
-            return binder;
-        }
+        private T Files<T>(T binder, string source = "in", string destination = "out/") where T : FileOptionsFilterBinder
+            => Steps.Files(binder, dir, source, destination);
 
         private static void AssertColor(Color expected, string path, int x, int y)
         {

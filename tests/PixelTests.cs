@@ -14,11 +14,7 @@ namespace OCR.Tests
         private readonly string dir = NewFolder();
 
         private T Files<T>(T binder, string source = "in", string destination = "out/") where T : FileOptionsFilterBinder
-        {
-            binder.SourceImage = Path.Combine(dir, source);
-            binder.DestinationImage = Path.Combine(dir, destination);
-            return binder;
-        }
+            => Steps.Files(binder, dir, source, destination);
 
         private static void AssertRgb(int r, int g, int b, Color actual)
         {

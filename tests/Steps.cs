@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using BelveNex.Plugins.OCR.Binders.Image;
 using BelveNex.Plugins.OCR.Runtime;
 using BelveNex.Plugins.Runtime;
 
@@ -14,6 +15,14 @@ namespace OCR.Tests
         {
             var runtime = new OCRPluginRuntime();
             return runtime.Execute(runtime.FindActivity(activity), binder, continueOnError);
+        }
+
+        /// <summary>The binder with its source and destination in that folder.</summary>
+        public static T Files<T>(T binder, string dir, string source, string destination) where T : FileOptionsFilterBinder
+        {
+            binder.SourceImage = Path.Combine(dir, source);
+            binder.DestinationImage = Path.Combine(dir, destination);
+            return binder;
         }
 
         public static string NewFolder()
