@@ -65,7 +65,7 @@ namespace OCR.Tests
 
         public static TheoryData<ColorAdjustBinder, int, int, int> Adjustments => new TheoryData<ColorAdjustBinder, int, int, int>
         {
-            { new ColorAdjustBinder { ColorModel = ColorModel.HSB, Hue = "120", Saturation = "-20", BrightnessHSB = "10" }, 109, 192, 137 },
+            { new ColorAdjustBinder { ColorModel = ColorModel.HSB, Hue = "120", Saturation = "30", BrightnessHSB = "10" }, 69, 232, 123 },
             { new ColorAdjustBinder { ColorModel = ColorModel.RGB, RedHSB = "-100", GreenHSB = "100", BlueHSB = "0" }, 100, 200, 50 },
             { new ColorAdjustBinder { ColorAdjustType = ColorAdjustType.Gamma, Red = "2", Green = "1", Blue = "0.5" }, 226, 100, 10 },
             { new ColorAdjustBinder { ColorAdjustType = ColorAdjustType.Contrast, Contrast = "50" }, 255, 66, 0 },
@@ -76,11 +76,13 @@ namespace OCR.Tests
         [MemberData(nameof(Adjustments))]
         public void ColorAdjustChangesThePixelsAsItsModeSays(ColorAdjustBinder binder, int r, int g, int b)
         {
-            Draw(Path.Combine(dir, "in/a.png"), 4, 4, Color.FromArgb(200, 100, 50));
+            Draw(Path.Combine(dir, "in/a.png"), 4, 4, Color.FromArgb(200, 100, 50), page => page.FillRectangle(Brushes.Gray, 0, 0, 1, 1));
 
             Assert.Null(Run("ColorAdjustActivity", Files(binder)).Error);
 
             AssertRgb(r, g, b, Pixel(Path.Combine(dir, "out/a.png"), 2, 2));
+            if (binder.Saturation != "0")
+                AssertRgb(154, 154, 154, Pixel(Path.Combine(dir, "out/a.png"), 0, 0));
         }
 
         private ImageRecognizeBinder Search(string needle, SearchBitmapPosition position = SearchBitmapPosition.TopLeft, string tolerance = "0")

@@ -177,10 +177,13 @@ namespace BelveNex.Plugins.OCR.ImageClient
             return MapHsl(image, (h, s, l) => (h, saturation / 100.0, l));
         }
 
-        /// <summary>The hue turned by that many degrees, the saturation and brightness moved by those percentages.</summary>
+        /// <summary>
+        /// The hue turned by that many degrees, the saturation scaled by that percentage (-100 grey, +100 double, so a
+        /// grey stays grey), the brightness moved by that percentage.
+        /// </summary>
         public static Bitmap HSB(Bitmap image, int hue, int saturation, int brightness)
         {
-            return MapHsl(image, (h, s, l) => (h + hue, s + saturation / 100.0, l + brightness / 100.0));
+            return MapHsl(image, (h, s, l) => (h + hue, s * (1 + saturation / 100.0), l + brightness / 100.0));
         }
 
         public static Bitmap Invert(Bitmap image, bool invertAlpha)
