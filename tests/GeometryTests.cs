@@ -2,8 +2,13 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using BelveNex.Plugins.OCR.Actions;
 using BelveNex.Plugins.OCR.Binders.Image;
 using BelveNex.Plugins.OCR.ImageClient;
+using BelveNex.Plugins.OCR.Runtime.Activities.Image;
+using BelveNex.Plugins.Runtime;
 using BelveNex.Resources.Plugins.OCR;
 using Xunit;
 using static OCR.Tests.Steps;
@@ -124,6 +129,10 @@ namespace OCR.Tests
             Assert.Equal(new Size(10, 20), SizeOf(result));
             AssertColor(Color.Red, result, 2, 10);
             AssertColor(Color.Blue, result, 7, 10);
+
+            var outside = Files(new CropBinder { Left = "50", Top = "5", Width = "30", Hight = "20", Dataset = "d" }, "in", "outside/");
+            Assert.Equal(ImageErrors.InvalidImage, Code(Run("CropActivity", outside)));
+            Assert.Equal((int)ImageErrors.InvalidImage, Run("CropActivity", outside, continueOnError: true).Datasets["d"].Rows.Single()[2]);
         }
 
         [Fact]
@@ -156,8 +165,10 @@ namespace OCR.Tests
             Assert.InRange(new FileInfo(result).Length, 1, 40 * 1024);
             Assert.True(SizeOf(result).Width < 400);
 
-            var tooLarge = Run("ResizeActivity", Files(new ResizeBinder { ResizeType = ResizeType.ByDiskSpace, DiskSize = "1000" }, "in", "large/"));
-            Assert.Contains(R.Filesizegreater, tooLarge.Error.Message);
+            var tooLarge = Files(new ResizeBinder { ResizeType = ResizeType.ByDiskSpace, DiskSize = "1000", Dataset = "d" }, "in", "large/");
+            Assert.Equal(ImageErrors.Filesizegreater, Code(Run("ResizeActivity", tooLarge)));
+            var row = Run("ResizeActivity", tooLarge, continueOnError: true).Datasets["d"].Rows.Single();
+            Assert.Equal(new object[] { (int)ImageErrors.Filesizegreater, R.Filesizegreater }, row.Skip(2));
         }
 
         [Fact]
@@ -177,6 +188,10 @@ namespace OCR.Tests
             Assert.Equal(new Size(60, 90), SizeOf(v));
             AssertColor(Color.Blue, v, 50, 30);
             AssertColor(Color.Yellow, v, 10, 85);
+
+            File.WriteAllText(Path.Combine(dir, "in/bad.png"), "not an image");
+            var rows = Run("MergeActivity", Files(new MergeBinder { SourceImage2 = second, Dataset = "d" }, "in", "bad/"), continueOnError: true).Datasets["d"].Rows;
+            Assert.Equal(new object[] { (int)ImageErrors.ImageNotValid, 0 }, rows.Select(r => r[2]));
         }
 
         [Theory]
@@ -219,8 +234,27 @@ namespace OCR.Tests
 
             string large = Draw(Path.Combine(dir, "large.png"), 300, 10, Color.Blue);
             var refused = Run("InsertActivity", Files(new InsertBinder { InsertType = InsertType.Image, OverlayImage = large }, "in", "refused/"));
-            Assert.Contains(string.Format(R.OverlayimageGreater, large, Path.Combine(dir, "in/page.png")), refused.Error.Message);
+            Assert.Equal(ImageErrors.OverlayImageGreater, Code(refused));
+            Assert.Equal(string.Format(R.OverlayimageGreater, large, Path.Combine(dir, "in/page.png")), refused.Error.Message);
             Assert.False(File.Exists(Path.Combine(dir, "refused/page.png")));
+
+            var recorded = Run("InsertActivity", Files(new InsertBinder { InsertType = InsertType.Image, OverlayImage = large, Dataset = "d" }, "in", "recorded/"), true);
+            Assert.Equal(new object[] { (int)ImageErrors.OverlayImageGreater, refused.Error.Message }, recorded.Datasets["d"].Rows.Single().Skip(2));
+        }
+
+        [Fact]
+        public async Task AbortingWhileTheOverlayIsMadeAbortsTheStep()
+        {
+            Draw(Path.Combine(dir, "in/page.png"), 3000, 3000, Color.White);
+            string overlay = Draw(Path.Combine(dir, "overlay.png"), 10, 10, Color.Blue);
+            var runtime = new InsertRuntime();
+            var binder = Files(new InsertBinder { InsertType = InsertType.Image, OverlayImage = overlay }, "in", "out/");
+
+            var step = Task.Run(() => runtime.Run(new ExecuteArgs { Binder = binder }));
+            Assert.True(SpinWait.SpinUntil(() => runtime.Progress > 55, 10000));
+            runtime.IsTaskAborting = true;
+
+            Assert.IsType<AmAbortException>((await step).Error);
         }
     }
 }

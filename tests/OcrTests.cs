@@ -83,7 +83,7 @@ namespace OCR.Tests
             Assert.Null(second.Error);
             Assert.Equal("This is page two", second.Variables["text"]);
 
-            var all = Run("GetTextActivity", new GetTextBinder { Image = tiff, AllPage = true, ResultVariable = "text" });
+            var all = Run("GetTextActivity", new GetTextBinder { Image = tiff, AllPage = true, Page = "", ResultVariable = "text" });
             Assert.Equal("Hello World from page one" + Environment.NewLine + "This is page two", all.Variables["text"]);
             Assert.Equal(all.Variables["text"], Run("GetTextActivity", new GetTextBinder { Image = tiff, Page = "1-2", ResultVariable = "text" }).Variables["text"]);
 
@@ -102,7 +102,7 @@ namespace OCR.Tests
         {
             string png = Png("page.png", "Hello World from page one", "Invoice number 12345");
 
-            var result = Run("GetLinesActivity", new GetLinesBinder { Image = png, ResultDataset = "lines" });
+            var result = Run("GetLinesActivity", new GetLinesBinder { Image = png, AllPage = true, Page = null, ResultDataset = "lines" });
 
             Assert.Null(result.Error);
             var rows = result.Datasets["lines"].Rows;
@@ -117,7 +117,7 @@ namespace OCR.Tests
         public void WordsOfAScaledRegionAreBoxedInThePagesOwnCoordinates()
         {
             string png = Png("page.png", "Hello World from page one", "Invoice number 12345");
-            var whole = Run("GetWordsActivity", new GetWordsBinder { Image = png, ResultDataset = "words" }).Datasets["words"].Rows;
+            var whole = Run("GetWordsActivity", new GetWordsBinder { Image = png, AllPage = true, Page = " ", ResultDataset = "words" }).Datasets["words"].Rows;
 
             var region = Run("GetWordsActivity", new GetWordsBinder { Image = png, ResultDataset = "words", ImageScale = "200",
                 Left = "20", Top = "80", Width = "400", Height = "50" }).Datasets["words"].Rows;

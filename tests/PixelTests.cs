@@ -48,7 +48,7 @@ namespace OCR.Tests
         [InlineData(FilterType.Smooth, 101)]
         [InlineData(FilterType.GaussianBlur, 105)]
         [InlineData(FilterType.MeanRemoval, 190)]
-        [InlineData(FilterType.EmbossLaplascian, 90)]
+        [InlineData(FilterType.EmbossLaplascian, 167)]
         public void FilterKernelsWeighTheCentre(FilterType type, int centre)
         {
             Draw(Path.Combine(dir, "in/patch.png"), 3, 3, Color.FromArgb(100, 100, 100), g =>

@@ -202,11 +202,11 @@ namespace BelveNex.Plugins.OCR.Core
             };
             using (var process = Process.Start(start))
             {
+                var errors = process.StandardError.ReadToEndAsync();
                 process.StandardOutput.ReadToEnd();
-                string errors = process.StandardError.ReadToEnd();
                 process.WaitForExit();
                 if (process.ExitCode != 0)
-                    throw new InvalidOperationException("tesseract failed: " + errors.Trim());
+                    throw new InvalidOperationException("tesseract failed: " + errors.Result.Trim());
             }
         }
     }

@@ -25,7 +25,7 @@ namespace BelveNex.Plugins.OCR.ImageClient
         public double GetSkewAngle()
         {
             List<Point> edges = LowerEdges();
-            double best = 0, bestScore = -1;
+            double best = 0, bestScore = 0;
             for (double angle = -MaxAngle; angle <= MaxAngle + Step / 2; angle += Step)
             {
                 double radians = angle * Math.PI / 180, cos = Math.Cos(radians), sin = Math.Sin(radians);

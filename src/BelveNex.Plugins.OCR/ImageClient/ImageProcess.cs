@@ -47,6 +47,12 @@ namespace BelveNex.Plugins.OCR.ImageClient
             Convolve(new[] { -1, -1, -1, -1, weight, -1, -1, -1, -1 });
         }
 
+        /// <summary>Emboss Laplacian: corners -1, edges 0, the weight in the centre, lifted by 127.</summary>
+        public void ApplyEmbossLaplacian(double weight)
+        {
+            Convolve(new[] { -1, 0, -1, 0, weight, 0, -1, 0, -1 }, 127);
+        }
+
         /// <summary>Adds each value (-255 to 255) to its channel.</summary>
         public void ApplyColorFilter(int red, int green, int blue)
         {
@@ -88,8 +94,8 @@ namespace BelveNex.Plugins.OCR.ImageClient
             }
         }
 
-        /// <summary>A 3x3 convolution, divided by the kernel's sum (1 where it sums to 0); the border pixels are kept.</summary>
-        private void Convolve(double[] kernel)
+        /// <summary>A 3x3 convolution, divided by the kernel's sum (1 where it sums to 0), plus the offset; the border pixels are kept.</summary>
+        private void Convolve(double[] kernel, double offset = 0)
         {
             double factor = 0;
             foreach (double k in kernel)
@@ -109,7 +115,7 @@ namespace BelveNex.Plugins.OCR.ImageClient
                         b += kernel[i] * (p & 0xFF);
                     }
                     int alpha = pixels[y * width + x] >> 24 & 0xFF;
-                    result[y * width + x] = Color.FromArgb(alpha, Clamp(r / factor), Clamp(g / factor), Clamp(b / factor)).ToArgb();
+                    result[y * width + x] = Color.FromArgb(alpha, Clamp(r / factor + offset), Clamp(g / factor + offset), Clamp(b / factor + offset)).ToArgb();
                 }
             pixels = result;
         }

@@ -38,7 +38,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.OCR
             int pageNo = 1;
             bool singlePage = true;
             string pageString = binder.Page;
-            if (pageString.Contains(",") || pageString.Contains("-"))
+            if (binder.AllPage || pageString.Contains(",") || pageString.Contains("-"))
                 singlePage = false;
             else
                 pageNo = GetInt(nameof(binder.Page), pageString);

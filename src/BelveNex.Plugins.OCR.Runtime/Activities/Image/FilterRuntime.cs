@@ -56,9 +56,10 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                     
                     if (fileConstruct.Result == 0)
                     {
+                        Bitmap srcImag = null;
                         try
                         {
-                            var srcImag = (Bitmap)(System.Drawing.Image.FromFile(fileConstruct.Source));
+                            srcImag = (Bitmap)(System.Drawing.Image.FromFile(fileConstruct.Source));
                             
                             srcImag.OrientImage();
                             Progress = 45;
@@ -176,7 +177,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                         ipe.SetImage(srcImag);
                                         ThreadExecution.Execute(() =>
                                         {
-                                            ipe.ApplyMeanRemoval(widthEmboss);
+                                            ipe.ApplyEmbossLaplacian(widthEmboss);
                                             Bitmap bmEmbosslapascianImage = ipe.GetImage();
                                             
                                             var dstFormat = ImageClient.ImageClient.GetImageFormat(fileConstruct.Destination);
@@ -188,7 +189,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                             }
                             else
                             {
-                                Muffle(() =>
+                                MuffleFile(fileConstruct, () =>
                                 {
                                     throw new ActivityException(ImageErrors.ImageInvalid, R.ImangeFilenotExist_f);
                                 });
@@ -197,7 +198,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                         }
                         catch (UnauthorizedAccessException e)
                         {
-                            Muffle(() =>
+                            MuffleFile(fileConstruct, () =>
                             {
                                 throw new ActivityException(ImageErrors.ImageInvalid, e.Message);
                             });
@@ -208,20 +209,24 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                         }
                         catch (Exception ex)
                         {
-                            if (ex.Message.Equals("Out of memory.", StringComparison.InvariantCulture))
+                            if (ex is OutOfMemoryException)
                             {
-                                Muffle(() =>
+                                MuffleFile(fileConstruct, () =>
                                 {
                                     throw new ActivityException(ImageErrors.UnsupportedImageFormat, R.ImageNotValid_f, fileConstruct.Source);
                                 });
                             }
                             else
                             {
-                                Muffle(() =>
+                                MuffleFile(fileConstruct, () =>
                                 {
                                     throw new ActivityException(ImageErrors.ImageFailed, R.ImageFailed_f, ex.Message);
                                 });
                             }
+                        }
+                        finally
+                        {
+                            srcImag?.Dispose();
                         }
                         if (File.Exists(fileConstruct.Destination))
                         {

@@ -61,9 +61,10 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
 
                     if (fileConstruct.Result == 0)
                     {
+                        Bitmap srcImag = null;
                         try
                         {
-                            Bitmap srcImag = (Bitmap)System.Drawing.Image.FromFile(fileConstruct.Source);
+                            srcImag = (Bitmap)System.Drawing.Image.FromFile(fileConstruct.Source);
 
                             BelveNex.Utilities.v11.ImageManager.OrientImage(srcImag);
                             Progress = 55;
@@ -96,7 +97,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                             }
                             else
                             {
-                                Muffle(delegate()
+                                MuffleFile(fileConstruct, delegate()
                                 {
                                     throw new ActivityException(ImageErrors.ImageNotValid, R.ImangeFilenotExist_f);
                                 });
@@ -105,27 +106,35 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                         }
                         catch (UnauthorizedAccessException e)
                         {
-                            Muffle(delegate()
+                            MuffleFile(fileConstruct, delegate()
                             {
                                 throw new ActivityException(ImageErrors.ImageNotValid, e.Message);
                             });
                         }
+                        catch (AmAbortException)
+                        {
+                            throw;
+                        }
                         catch (Exception ex)
                         {
-                            if (ex.Message.Equals("Out of memory.", StringComparison.InvariantCulture))
+                            if (ex is OutOfMemoryException)
                             {
-                                Muffle(delegate()
+                                MuffleFile(fileConstruct, delegate()
                                 {
                                     throw new ActivityException(ImageErrors.ImageNotValid, R.ImageNotValid_f, fileConstruct.Source);
                                 });
                             }
                             else
                             {
-                                Muffle(delegate()
+                                MuffleFile(fileConstruct, delegate()
                                 {
                                     throw new ActivityException(ImageErrors.ImageFailed, R.ImageFailed_f, ex.Message);
                                 });
                             }
+                        }
+                        finally
+                        {
+                            srcImag?.Dispose();
                         }
 
                         if(System.IO.File.Exists(fileConstruct.Destination))

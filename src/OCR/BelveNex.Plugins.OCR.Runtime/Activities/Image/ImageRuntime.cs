@@ -118,7 +118,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                 //Remove source directory in sourceDirectory
                 sourceDirectory = sourceDirectory.Replace(targetDirectory, string.Empty);
 
-                directory = directory + sourceDirectory;
+                directory = System.IO.Path.Combine(directory, sourceDirectory.TrimStart(System.IO.Path.DirectorySeparatorChar));
             }
 
             if (!System.IO.Directory.Exists(directory))
@@ -328,6 +328,31 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                 throw;
             }
             return fileList;
+        }
+
+        /// <summary>
+        /// Muffle the action's error, recorded first as the file's result and message unless the file has one
+        /// </summary>
+        /// <param name="fileConstruct"></param>
+        /// <param name="action"></param>
+        protected void MuffleFile(FileConstruct fileConstruct, Action action)
+        {
+            Muffle(delegate()
+            {
+                try
+                {
+                    action();
+                }
+                catch (ActivityException e)
+                {
+                    if (fileConstruct.Result == 0)
+                    {
+                        fileConstruct.Result = Convert.ToInt32(e.Code);
+                        fileConstruct.Error = e.Message;
+                    }
+                    throw;
+                }
+            });
         }
 
         /// <summary>

@@ -67,9 +67,10 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
 
                     if (fileConstruct.Result == (int)ResultCodes.Success)
                     {
+                        Bitmap b = null;
                         try
                         {
-                            Bitmap b = (Bitmap)System.Drawing.Image.FromFile(fileConstruct.Source);
+                            b = (Bitmap)System.Drawing.Image.FromFile(fileConstruct.Source);
                             Progress = 45;            
                             if (b != null)
                             {
@@ -87,9 +88,13 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                             ImageClient.ImageClient.ResizeImage(fileConstruct.Source, fileConstruct.Destination, width, height);
                                         }, this);
                                     }
+                                    catch (AmAbortException)
+                                    {
+                                        throw;
+                                    }
                                     catch (Exception ex)
                                     {
-                                        Muffle(() => { throw new ActivityException(ImageErrors.ImageErros, R.ImageErros, ex.Message); });
+                                        MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.ImageErros, R.ImageErros, ex.Message); });
                                     }
 
                                     PumpMessages();
@@ -116,9 +121,13 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                             ImageClient.ImageClient.ResizeImage(fileConstruct.Source, fileConstruct.Destination, resizedW, resizedH);
                                         }, this);
                                     }
+                                    catch (AmAbortException)
+                                    {
+                                        throw;
+                                    }
                                     catch (Exception ex)
                                     {
-                                        Muffle(() => { throw new ActivityException(ImageErrors.ImageErros, R.ImageErros, ex.Message); });
+                                        MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.ImageErros, R.ImageErros, ex.Message); });
                                     }
 
                                     PumpMessages();
@@ -139,7 +148,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
 
                                     if (!(requiredFileSize < source.Length))
                                     {
-                                        Muffle(() => { throw new ActivityException(ImageErrors.Filesizegreater, R.Filesizegreater); });
+                                        MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.Filesizegreater, R.Filesizegreater); });
                                     }
 
                                     cWidth = b.Width;
@@ -147,7 +156,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                     dWidth = Convert.ToDouble(cWidth);
                                     dHeight = Convert.ToDouble(cHeight);
 
-                                    for (int i = 100; i > 0; i--)
+                                    for (int i = 100; i > 2; i--)
                                     {
                                         i -= 2;
                                         Double percentageD = Convert.ToDouble(i);
@@ -164,10 +173,14 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                                 ImageClient.ImageClient.ResizeImage(fileConstruct.Source, fileConstruct.Destination, resizedW, resizedH);
                                             }, this);
                                         }
+                                        catch (AmAbortException)
+                                        {
+                                            throw;
+                                        }
                                         catch (Exception ex)
                                         {
                                             File.Delete(fileConstruct.Destination);
-                                            Muffle(() => { throw new ActivityException(ImageErrors.ImageErros, R.ImageErros, ex.Message); });
+                                            MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.ImageErros, R.ImageErros, ex.Message); });
                                         }
 
                                         PumpMessages();
@@ -181,7 +194,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                         if (requiredFileSize < 4096)
                                         {
                                             File.Delete(fileConstruct.Destination);
-                                            Muffle(() => { throw new ActivityException(ImageErrors.Filesizeless, R.Filesizeless); });
+                                            MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.Filesizeless, R.Filesizeless); });
                                         }
                                     }
                                 }
@@ -189,26 +202,38 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                             }
                             else
                             {
-                                Muffle(() => { throw new ActivityException(ImageErrors.ImangeFilenotExist, R.ImangeFilenotExist_f, fileConstruct.Source); });
+                                MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.ImangeFilenotExist, R.ImangeFilenotExist_f, fileConstruct.Source); });
                             }
                             b.Dispose();
 
                         }
                         catch (UnauthorizedAccessException e)
                         {
-                            Muffle(() => { throw new ActivityException(ImageErrors.ImangeFilenotExist, e.Message); });
+                            MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.ImangeFilenotExist, e.Message); });
+                        }
+                        catch (AmAbortException)
+                        {
+                            throw;
+                        }
+                        catch (BelveNexException)
+                        {
+                            throw;
                         }
                         catch (Exception ex)
                         {
-                            if (ex.Message.Equals("Out of memory.",StringComparison.InvariantCulture))
+                            if (ex is OutOfMemoryException)
                             {
-                                Muffle(() => { throw new ActivityException(ImageErrors.ImageNotValid, R.ImageNotValid_f, fileConstruct.Source); });
+                                MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.ImageNotValid, R.ImageNotValid_f, fileConstruct.Source); });
                             }
                             else
                             {
-                                Muffle(() => { throw new ActivityException(ImageErrors.ImageFailed, R.ImageFailed_f, ex.Message); });
+                                MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.ImageFailed, R.ImageFailed_f, ex.Message); });
                             }
                             
+                        }
+                        finally
+                        {
+                            b?.Dispose();
                         }
                         if (File.Exists(fileConstruct.Destination))
                         {

@@ -54,9 +54,11 @@ public class ColorAdjustRuntime : ImageRuntime
             
             if (fileConstruct.Result == 0)
             {
+               Bitmap srcImag = null;
+
                try
                {
-                  var srcImag = (Bitmap)Image.FromFile(fileConstruct.Source);
+                  srcImag = (Bitmap)Image.FromFile(fileConstruct.Source);
 
                   ImageManager.OrientImage(srcImag);
 
@@ -105,6 +107,7 @@ public class ColorAdjustRuntime : ImageRuntime
                                                          var image = ipcToolsColor.GetImage();
                                                          var format = ImageClient.GetImageFormat(fileConstruct.Destination);
                                                          image.Save(fileConstruct.Destination, format);
+                                                         image.Dispose();
                                                       }, this);
                            }
                            break;
@@ -171,7 +174,7 @@ public class ColorAdjustRuntime : ImageRuntime
                   }
                   else
                   {
-                     Muffle(() => { throw new ActivityException(ImageErrors.NoFileFound, R.ImangeFilenotExist_f); });
+                     MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.NoFileFound, R.ImangeFilenotExist_f); });
                   }
 
                   srcImag.Dispose();
@@ -179,19 +182,23 @@ public class ColorAdjustRuntime : ImageRuntime
                catch (AmAbortException) { throw; }
                catch (Ie e)
                {
-                  Muffle(() => { throw new ActivityException(ImageErrors.NoFileFound, e.Message); });
+                  MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.NoFileFound, e.Message); });
                }
                catch (Exception ex)
                {
                   // System.OutOfMemoryException is subclass of System.Exception and out of memory occurs when there are invalid dimension in image width/height source.
-                  if (ex.Message.Equals("Out of memory.", StringComparison.InvariantCulture))
+                  if (ex is OutOfMemoryException)
                   {
-                     Muffle(() => { throw new ActivityException(ImageErrors.NoImage, R.ImageNotValid_f, fileConstruct.Source); });
+                     MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.NoImage, R.ImageNotValid_f, fileConstruct.Source); });
                   }
                   else
                   {
-                     Muffle(() => { throw new ActivityException(ImageErrors.ImageFailed, R.ImageFailed_f, ex.Message); });
+                     MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.ImageFailed, R.ImageFailed_f, ex.Message); });
                   }
+               }
+               finally
+               {
+                  srcImag?.Dispose();
                }
 
                if (File.Exists(fileConstruct.Destination))

@@ -47,7 +47,7 @@ public class ConvertRuntime : ImageRuntime
                Result = 0,
                IsDirectory = false,
                Source = file,
-               Destination = GenerateOutputFileName(s, file, d, b.PreserveFolderStructure)
+               Destination = Path.ChangeExtension(GenerateOutputFileName(s, file, d, b.PreserveFolderStructure), "." + b.ConvertType.ToString().ToLowerInvariant())
             };
             
             CheckFileOptions(b, fileConstruct);
@@ -103,23 +103,23 @@ public class ConvertRuntime : ImageRuntime
                   }
                   else
                   {
-                     Muffle(() => { throw new ActivityException(ImageErrors.NoFileFound, R.ImangeFilenotExist_f); });
+                     MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.NoFileFound, R.ImangeFilenotExist_f); });
                   }
                }
                catch (Ie e)
                {
-                  Muffle(() => { throw new ActivityException(ImageErrors.NoFileFound, e.Message); });
+                  MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.NoFileFound, e.Message); });
                }
                catch (Exception ex)
                {
                   // System.OutOfMemoryException is subclass of System.Exception and out of memory occurs when there are invalid dimension in image width/height source.
-                  if (ex.Message.Equals("Out of memory.", StringComparison.InvariantCulture))
+                  if (ex is OutOfMemoryException)
                   {
-                     Muffle(() => { throw new ActivityException(ImageErrors.NoImage, R.ImageNotValid_f, fileConstruct.Source); });
+                     MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.NoImage, R.ImageNotValid_f, fileConstruct.Source); });
                   }
                   else
                   {
-                     Muffle(() => { throw new ActivityException(ImageErrors.ImageFailed, R.ImageFailed_f, ex.Message); });
+                     MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.ImageFailed, R.ImageFailed_f, ex.Message); });
                   }
                }
                finally

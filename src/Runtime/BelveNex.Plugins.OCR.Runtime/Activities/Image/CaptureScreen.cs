@@ -23,7 +23,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
             CaptureScreenBinder binder = (CaptureScreenBinder)args.Binder;
 
             CaptureType CaptureType = binder.CaptureType;
-            string destinationImage = binder.RDestinationImage;
+            string destinationImage = binder.RDestinationImage ?? string.Empty;
             bool overWrite = binder.Overwrite;
             string dataSet = binder.Dataset;
 

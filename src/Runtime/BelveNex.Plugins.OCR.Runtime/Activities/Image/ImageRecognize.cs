@@ -67,6 +67,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                     if (fileConstruct.Result == 0)
                     {
                         Bitmap bitmapImageEntire = null;
+                        Bitmap bitmapImageSubset = null;
                         try
                         {
                             bitmapImageEntire = (Bitmap)Bitmap.FromFile(binder.RHaystackImage);
@@ -78,13 +79,14 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                             {
                                 int tolerancevalue = 0;
                                 string fileName = fileConstruct.Source;
-                                Bitmap bitmapImageSubset = (Bitmap)Bitmap.FromFile(fileName);
+                                bitmapImageSubset = (Bitmap)Bitmap.FromFile(fileName);
                                 ImageManager.OrientImage(bitmapImageSubset);
                                 if (bitmapImageSubset == null) this.Muffle(() => { throw new ActivityException(ImageErrors.needleImageFilenotExistError, R.ImangeFilenotExist_f); });
                                 if (bitmapImageSubset.Width > bitmapImageEntire.Width || bitmapImageSubset.Height > bitmapImageEntire.Height)
                                 {
                                     bitmapImageSubset.Dispose();
                                     this.Muffle(() => { throw new ActivityException(ImageErrors.needleImageFilenotExistError, R.NeedleimageSizeMore_f); });
+                                    continue;
                                 }
                                 Log(R.ActivityImageRecognizeImage, fileName, binder.RHaystackImage);
                                 Rectangle rect1 = Rectangle.Empty;
@@ -126,11 +128,15 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                         {
                             this.Muffle(() => { throw new ActivityException(ImageErrors.needleImageFilenotExistError, e.Message); });
                         }
+                        catch (BelveNexException)
+                        {
+                            throw;
+                        }
                         catch (Exception ex)
                         {
-                            if (ex.Message.Equals("Out of memory.", StringComparison.InvariantCulture))
+                            if (ex is OutOfMemoryException)
                             {
-                                this.Muffle(() => { throw new ActivityException(ImageErrors.S_IR_SourceImageInvalidFormatError, R.ImageNotValid_f, fileConstruct.Source); });
+                                this.Muffle(() => { throw new ActivityException(ImageErrors.S_IR_SourceImageInvalidFormatError, R.ImageNotValid_f, bitmapImageEntire == null ? binder.RHaystackImage : fileConstruct.Source); });
                             }
                             else
                             {
@@ -140,6 +146,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                         finally
                         {
                             if (bitmapImageEntire != null) bitmapImageEntire.Dispose();
+                            if (bitmapImageSubset != null) bitmapImageSubset.Dispose();
                         }
 
                     }

@@ -54,10 +54,11 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                     if (fileConstruct.Result == 0)
                     {
                         //Try catch Start for the crop operation
+                        Bitmap srcImag = null;
                         try
                         {
                             //Read the image
-                            Bitmap srcImag = (Bitmap)System.Drawing.Image.FromFile(fileConstruct.Source);
+                            srcImag = (Bitmap)System.Drawing.Image.FromFile(fileConstruct.Source);
 
                             Progress = 55;
 
@@ -83,33 +84,49 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                         cImage.Dispose();
                                     }, this);
                                 }
+                                catch (AmAbortException)
+                                {
+                                    throw;
+                                }
                                 catch (Exception ex)
                                 {
                                     File.Delete(fileConstruct.Destination);
-                                    Muffle(() => { throw new ActivityException(ImageErrors.InvalidImage, R.ImageErros, ex.Message); });
+                                    MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.InvalidImage, R.ImageErros, ex.Message); });
                                 }
 
                             }
                             else
                             {
-                                Muffle(() => { throw new ActivityException(ImageErrors.ImageFileNotFount, R.ImangeFilenotExist_f); });
+                                MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.ImageFileNotFount, R.ImangeFilenotExist_f); });
                             }
                             srcImag.Dispose();
                         }
                         catch (UnauthorizedAccessException e)
                         {
-                            Muffle(() => { throw new ActivityException(ImageErrors.ImageFileNotFount, e.Message); });
+                            MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.ImageFileNotFount, e.Message); });
+                        }
+                        catch (AmAbortException)
+                        {
+                            throw;
+                        }
+                        catch (BelveNexException)
+                        {
+                            throw;
                         }
                         catch (Exception ex)
                         {
-                            if (ex.Message.Equals("Out of memory.", StringComparison.InvariantCulture))
+                            if (ex is OutOfMemoryException)
                             {
-                                Muffle(() => { throw new ActivityException(ImageErrors.ImageNotValid, R.ImageNotValid_f, fileConstruct.Source); });
+                                MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.ImageNotValid, R.ImageNotValid_f, fileConstruct.Source); });
                             }
                             else
                             {
-                                Muffle(() => { throw new ActivityException(ImageErrors.ImageMthodError, R.ImageFailed_f, ex.Message); });
+                                MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.ImageMthodError, R.ImageFailed_f, ex.Message); });
                             }
+                        }
+                        finally
+                        {
+                            srcImag?.Dispose();
                         }
                         //Try catch End for the crop operation
 

@@ -55,11 +55,12 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                     {
                         //Try catch Start for the rotate operation
                         int num;
+                        Bitmap srcImag = null;
                         try
                         {
                             //Read the image
 
-                            Bitmap srcImag = (Bitmap)System.Drawing.Image.FromFile(fileConstruct.Source);
+                            srcImag = (Bitmap)System.Drawing.Image.FromFile(fileConstruct.Source);
 
                             Progress = 45;
 
@@ -113,9 +114,13 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                             eImage.Dispose();
                                         }, this);
                                     }
+                                    catch (AmAbortException)
+                                    {
+                                        throw;
+                                    }
                                     catch (Exception ex)
                                     {
-                                        Muffle(() => { throw new ActivityException(ImageErrors.InvalidImage, R.ImageErros, ex.Message); });
+                                        MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.InvalidImage, R.ImageErros, ex.Message); });
                                     }
 
                                 }
@@ -133,9 +138,13 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                             eImage.Dispose();
                                         }, this);
                                     }
+                                    catch (AmAbortException)
+                                    {
+                                        throw;
+                                    }
                                     catch (Exception ex)
                                     {
-                                        Muffle(() => { throw new ActivityException(ImageErrors.InvalidImage, R.ImageErros, ex.Message); });
+                                        MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.InvalidImage, R.ImageErros, ex.Message); });
                                     }
                                 }
 
@@ -143,24 +152,36 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                             }
                             else
                             {
-                                Muffle(() => { throw new ActivityException(ImageErrors.ImageFileNotFount, R.ImangeFilenotExist_f); });
+                                MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.ImageFileNotFount, R.ImangeFilenotExist_f); });
                             }
                             srcImag.Dispose();
                         }
                         catch (UnauthorizedAccessException e)
                         {
-                            Muffle(() => { throw new ActivityException(ImageErrors.ImageFileNotFount, e.Message); });
+                            MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.ImageFileNotFount, e.Message); });
+                        }
+                        catch (AmAbortException)
+                        {
+                            throw;
+                        }
+                        catch (BelveNexException)
+                        {
+                            throw;
                         }
                         catch (Exception ex)
                         {
-                            if (ex.Message.Equals("Out of memory.", StringComparison.InvariantCulture))
+                            if (ex is OutOfMemoryException)
                             {
-                                Muffle(() => { throw new ActivityException(ImageErrors.ImageNotValid, R.ImageNotValid_f, fileConstruct.Source); });
+                                MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.ImageNotValid, R.ImageNotValid_f, fileConstruct.Source); });
                             }
                             else
                             {
-                                Muffle(() => { throw new ActivityException(ImageErrors.ImageMthodError, R.ImageFailed_f, ex.Message); });
+                                MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.ImageMthodError, R.ImageFailed_f, ex.Message); });
                             }
+                        }
+                        finally
+                        {
+                            srcImag?.Dispose();
                         }
                         //Try catch End for the rotate operation
 

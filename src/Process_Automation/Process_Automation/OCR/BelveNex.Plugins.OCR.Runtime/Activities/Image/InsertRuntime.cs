@@ -88,7 +88,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                     {
                                         overlayImg.Dispose();
 
-                                        this.Muffle(() =>
+                                        this.MuffleFile(fileConstruct, () =>
                                             throw new ActivityException(ImageErrors.OverlayImageGreater, R.OverlayimageGreater,
                                                                         overlayImage, fileConstruct.Source));
                                     }
@@ -123,9 +123,13 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                             }
                                         }), this);
                                     }
+                                    catch (AmAbortException)
+                                    {
+                                        throw;
+                                    }
                                     catch (Exception ex)
                                     {
-                                        this.Muffle(() =>
+                                        this.MuffleFile(fileConstruct, () =>
                                             throw new ActivityException(ImageErrors.ImageFailed, R.ImageFailed_f, ex.Message));
                                     }
                                     finally
@@ -171,34 +175,46 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                             }
                                         }), this);
                                     }
+                                    catch (AmAbortException)
+                                    {
+                                        throw;
+                                    }
                                     catch (Exception ex)
                                     {
-                                        this.Muffle(() =>
+                                        this.MuffleFile(fileConstruct, () =>
                                             throw new ActivityException(ImageErrors.ImageFailed, R.ImageFailed_f, ex.Message));
                                     }
                                 }
                             }
                             else
                             {
-                                this.Muffle(() =>
+                                this.MuffleFile(fileConstruct, () =>
                                     throw new ActivityException(ImageErrors.ImageFileNotExist, R.ImangeFilenotExist_f));
                             }
                         }
                         catch (UnauthorizedAccessException e)
                         {
-                            this.Muffle(() =>
+                            this.MuffleFile(fileConstruct, () =>
                                 throw new ActivityException(ImageErrors.ImageFileNotExist, e.Message));
+                        }
+                        catch (AmAbortException)
+                        {
+                            throw;
+                        }
+                        catch (BelveNexException)
+                        {
+                            throw;
                         }
                         catch (Exception ex)
                         {
-                            if (ex.Message.Equals("Out of memory.", StringComparison.InvariantCulture))
+                            if (ex is OutOfMemoryException)
                             {
-                                this.Muffle(() =>
+                                this.MuffleFile(fileConstruct, () =>
                                     throw new ActivityException(ImageErrors.ImageNotValid, R.ImageNotValid_f, fileConstruct.Source));
                             }
                             else
                             {
-                                this.Muffle(() =>
+                                this.MuffleFile(fileConstruct, () =>
                                     throw new ActivityException(ImageErrors.ImageFailed, R.ImageFailed_f, ex.Message));
                             }
                         }

@@ -69,21 +69,22 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
 
                     if (fileConstruct.Result == (int)FileErrors.Success)
                     {
+                        Image srcImag = null, srcImag1 = null;
                         try
                         {
-                            Image srcImag = Image.FromFile(fileConstruct.Source);
-                            Image srcImag1 = Image.FromFile(binder.RSourceImage2);
+                            if (!System.IO.File.Exists(binder.RSourceImage2))
+                            {
+                                this.MuffleFile(fileConstruct, () =>
+                                    throw new ActivityException(ImageErrors.ImageFileNotExist, R.ImangeFilenotExist_f));
+                            }
+
+                            srcImag = Image.FromFile(fileConstruct.Source);
+                            srcImag1 = Image.FromFile(binder.RSourceImage2);
                             ImageManager.OrientImage(srcImag);
                             ImageManager.OrientImage(srcImag1);
 
 
                             this.Progress = 45;
-
-                            if (!System.IO.File.Exists(binder.RSourceImage2))
-                            {
-                                this.Muffle(() =>
-                                    throw new ActivityException(ImageErrors.ImageFileNotExist, R.ImangeFilenotExist_f));
-                            }
 
                             this.Log(R.ActivingMergingImageFiles, fileConstruct.Source, binder.RSourceImage2);
 
@@ -119,7 +120,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                             }
                             else
                             {
-                                this.Muffle(() =>
+                                this.MuffleFile(fileConstruct, () =>
                                     throw new ActivityException(ImageErrors.ImageFileNotExist, R.ImangeFilenotExist_f));
                             }
 
@@ -128,21 +129,34 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                         }
                         catch (UnauthorizedAccessException e)
                         {
-                            this.Muffle(() =>
+                            this.MuffleFile(fileConstruct, () =>
                                 throw new ActivityException(ImageErrors.ImageFileNotExist, e.Message));
+                        }
+                        catch (AmAbortException)
+                        {
+                            throw;
+                        }
+                        catch (BelveNexException)
+                        {
+                            throw;
                         }
                         catch (Exception ex)
                         {
-                            if (ex.Message.Equals("Out of memory.", StringComparison.InvariantCulture))
+                            if (ex is OutOfMemoryException)
                             {
-                                this.Muffle(() =>
+                                this.MuffleFile(fileConstruct, () =>
                                     throw new ActivityException(ImageErrors.ImageNotValid, R.ImageNotValid_f, fileConstruct.Source));
                             }
                             else
                             {
-                                this.Muffle(() =>
+                                this.MuffleFile(fileConstruct, () =>
                                     throw new ActivityException(ImageErrors.ImageFailed, R.ImageFailed_f, ex.Message));
                             }
+                        }
+                        finally
+                        {
+                            srcImag?.Dispose();
+                            srcImag1?.Dispose();
                         }
 
                         // if specified, reset archive flag on file
