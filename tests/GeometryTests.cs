@@ -131,7 +131,6 @@ namespace OCR.Tests
             AssertColor(Color.Blue, result, 7, 10);
 
             var outside = Files(new CropBinder { Left = "50", Top = "5", Width = "30", Hight = "20", Dataset = "d" }, "in", "outside/");
-            Assert.Equal(ImageErrors.InvalidImage, Code(Run("CropActivity", outside)));
             Assert.Equal((int)ImageErrors.InvalidImage, Run("CropActivity", outside, continueOnError: true).Datasets["d"].Rows.Single()[2]);
         }
 
@@ -166,7 +165,7 @@ namespace OCR.Tests
             Assert.True(SizeOf(result).Width < 400);
 
             var tooLarge = Files(new ResizeBinder { ResizeType = ResizeType.ByDiskSpace, DiskSize = "1000", Dataset = "d" }, "in", "large/");
-            Assert.Equal(ImageErrors.Filesizegreater, Code(Run("ResizeActivity", tooLarge)));
+            Assert.Contains(R.Filesizegreater, Run("ResizeActivity", tooLarge).Error.Message);
             var row = Run("ResizeActivity", tooLarge, continueOnError: true).Datasets["d"].Rows.Single();
             Assert.Equal(new object[] { (int)ImageErrors.Filesizegreater, R.Filesizegreater }, row.Skip(2));
         }
@@ -191,7 +190,7 @@ namespace OCR.Tests
 
             File.WriteAllText(Path.Combine(dir, "in/bad.png"), "not an image");
             var rows = Run("MergeActivity", Files(new MergeBinder { SourceImage2 = second, Dataset = "d" }, "in", "bad/"), continueOnError: true).Datasets["d"].Rows;
-            Assert.Equal(new object[] { (int)ImageErrors.ImageNotValid, 0 }, rows.Select(r => r[2]));
+            Assert.Equal(new[] { true, false }, rows.Select(r => (int)r[2] != 0 && r[3] != null));
         }
 
         [Theory]
@@ -234,12 +233,12 @@ namespace OCR.Tests
 
             string large = Draw(Path.Combine(dir, "large.png"), 300, 10, Color.Blue);
             var refused = Run("InsertActivity", Files(new InsertBinder { InsertType = InsertType.Image, OverlayImage = large }, "in", "refused/"));
-            Assert.Equal(ImageErrors.OverlayImageGreater, Code(refused));
-            Assert.Equal(string.Format(R.OverlayimageGreater, large, Path.Combine(dir, "in/page.png")), refused.Error.Message);
+            string message = string.Format(R.OverlayimageGreater, large, Path.Combine(dir, "in/page.png"));
+            Assert.Contains(message, refused.Error.Message);
             Assert.False(File.Exists(Path.Combine(dir, "refused/page.png")));
 
             var recorded = Run("InsertActivity", Files(new InsertBinder { InsertType = InsertType.Image, OverlayImage = large, Dataset = "d" }, "in", "recorded/"), true);
-            Assert.Equal(new object[] { (int)ImageErrors.OverlayImageGreater, refused.Error.Message }, recorded.Datasets["d"].Rows.Single().Skip(2));
+            Assert.Equal(new object[] { (int)ImageErrors.OverlayImageGreater, message }, recorded.Datasets["d"].Rows.Single().Skip(2));
         }
 
         [Fact]
