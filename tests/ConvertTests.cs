@@ -42,6 +42,7 @@ namespace OCR.Tests
             }
             var pixel = Pixel(Path.Combine(dir, "out/b.jpeg"), 5, 5);
             Assert.True(pixel.B > 200 && pixel.R < 50);
+            Assert.Equal(2, result.Datasets["ds"].Rows.Count);
             Assert.Equal(Path.Combine(dir, "out/a.jpeg"), result.Datasets["ds"].Rows[0][1]);
             Assert.Equal(2, result.Log.Count);
             Assert.Equal(ImageErrors.ErrorFileAlreadyExist, Code(Run("ConvertActivity", Binder("in", type: ConvertType.Jpeg))));
