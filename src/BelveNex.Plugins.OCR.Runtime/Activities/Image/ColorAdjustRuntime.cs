@@ -11,7 +11,6 @@ using BelveNex.Plugins.OCR.Actions;
 using BelveNex.Plugins.OCR.Binders.Image;
 using BelveNex.Plugins.OCR.ImageClient;
 using ImageManager = BelveNex.Utilities.v11.ImageManager;
-using Ie = System.UnauthorizedAccessException;
 using R = BelveNex.Resources.Plugins.OCR.R;
 
 [ActivityRuntime(Executes = typeof(BelveNex.Plugins.OCR.Activities.Image.ColorAdjustActivity))]
@@ -19,18 +18,18 @@ public class ColorAdjustRuntime : ImageRuntime
 {
    protected override void ExecuteStep(ExecuteArgs args)
    {
-      var b = (ColorAdjustBinder) args.Binder;
-      var ds = b.Dataset;
-      var dss = !string.IsNullOrEmpty(ds) ? new DataSet(new[] { "Source", "Destination", "Result", "Message" }) : null;
-      var n = 0;
-      var s = b.RSourceImage;
-      var d = b.RDestinationImage;
-      s = GetInputSourcePath(s);
-      d = GetOutputDestinationPath(d);
-      var files = GetFileList(s, b);
-      n = files.Count;
+      var binder = (ColorAdjustBinder) args.Binder;
+      var datasetName = binder.Dataset;
+      var dataset = !string.IsNullOrEmpty(datasetName) ? new DataSet(new[] { "Source", "Destination", "Result", "Message" }) : null;
+      var fileCount = 0;
+      var inputSourcePath = binder.RSourceImage;
+      var outputDestinationPath = binder.RDestinationImage;
+      inputSourcePath = GetInputSourcePath(inputSourcePath);
+      outputDestinationPath = GetOutputDestinationPath(outputDestinationPath);
+      var files = GetFileList(inputSourcePath, binder);
+      fileCount = files.Count;
 
-      if (n == 0) { Muffle(() => { throw new ActivityException(ImageErrors.NoFileFound, R.NoFilefound_f); }); }
+      if (fileCount == 0) { Muffle(() => { throw new ActivityException(ImageErrors.NoFileFound, R.NoFilefound_f); }); }
 
       Progress = 30;
 
@@ -47,10 +46,10 @@ public class ColorAdjustRuntime : ImageRuntime
                Result = 0,
                IsDirectory = false,
                Source = file,
-               Destination = GenerateOutputFileName(s, file, d, b.PreserveFolderStructure)
+               Destination = GenerateOutputFileName(inputSourcePath, file, outputDestinationPath, binder.PreserveFolderStructure)
             };
             
-            CheckFileOptions(b, fileConstruct);
+            CheckFileOptions(binder, fileConstruct);
             
             if (fileConstruct.Result == 0)
             {
@@ -66,20 +65,16 @@ public class ColorAdjustRuntime : ImageRuntime
 
                   if (srcImag != null)
                   {
-                     switch (b.ColorAdjustType)
+                     switch (binder.ColorAdjustType)
                      {
                         case ColorAdjustType.Color:
                            Log(R.ActivityColorAdjust, fileConstruct.Source);
 
-                           if (b.ColorModel == ColorModel.HSB)
+                           if (binder.ColorModel == ColorModel.HSB)
                            {
-                              var h = b.RHue;
-                              var s1 = b.RSaturation;
-                              var b1 = b.RBrightnessHSB;
-
-                              var hSB = h;
-                              var sSB = s1;
-                              var bSB = b1;
+                              var hSB = binder.RHue;
+                              var sSB = binder.RSaturation;
+                              var bSB = binder.RBrightnessHSB;
 
                               ThreadExecution.Execute(() =>
                                                       {
@@ -89,15 +84,11 @@ public class ColorAdjustRuntime : ImageRuntime
                                                          image.Dispose();
                                                       }, this);
                            }
-                           if (b.ColorModel == ColorModel.RGB)
+                           if (binder.ColorModel == ColorModel.RGB)
                            {
-                              var r = b.RRedHSB;
-                              var g = b.RGreenHSB;
-                              var b1 = b.RBlueHSB;
-
-                              var red = r;
-                              var green = g;
-                              var blue = b1;
+                              var red = binder.RRedHSB;
+                              var green = binder.RGreenHSB;
+                              var blue = binder.RBlueHSB;
 
                               var ipcToolsColor = new ImageProcess();
                               ipcToolsColor.SetImage(srcImag);
@@ -115,19 +106,15 @@ public class ColorAdjustRuntime : ImageRuntime
                         case ColorAdjustType.Gamma:
                            Log(R.ActivityGamaAdjust, fileConstruct.Source);
 
-                           var redGama = b.RRed;
-                           var greenGama = b.RGreen;
-                           var blueGama = b.RBlue;
-
-                           var gammaV1 = redGama;
-                           var gammaV2 = greenGama;
-                           var gammaV3 = blueGama;
+                           var redGama = binder.RRed;
+                           var greenGama = binder.RGreen;
+                           var blueGama = binder.RBlue;
 
                            var ipcToolGamma = new ImageProcess();
                            ipcToolGamma.SetImage(srcImag);
                            ThreadExecution.Execute(() =>
                                                    {
-                                                      ipcToolGamma.ApplyGamma(gammaV1, gammaV2, gammaV3);
+                                                      ipcToolGamma.ApplyGamma(redGama, greenGama, blueGama);
                                                       var image = ipcToolGamma.GetImage();
                                                       var format = ImageClient.GetImageFormat(fileConstruct.Destination);
                                                       image.Save(fileConstruct.Destination, format);
@@ -138,14 +125,13 @@ public class ColorAdjustRuntime : ImageRuntime
                         case ColorAdjustType.Contrast:
                            Log(R.ActivityContrastAdjust, fileConstruct.Source);
 
-                           var contrast = b.RContrast;
-                           var c = contrast;
+                           var contrast = binder.RContrast;
 
                            var ipcToolContrast = new ImageProcess();
                            ipcToolContrast.SetImage(srcImag);
                            ThreadExecution.Execute(() =>
                                                    {
-                                                      ipcToolContrast.ApplyContrast(c);
+                                                      ipcToolContrast.ApplyContrast(contrast);
                                                       var image = ipcToolContrast.GetImage();
                                                       var format = ImageClient.GetImageFormat(fileConstruct.Destination);
                                                       image.Save(fileConstruct.Destination, format);
@@ -156,8 +142,7 @@ public class ColorAdjustRuntime : ImageRuntime
                         case ColorAdjustType.Brightness:
                            Log(R.ActivityBrightnessAdjust, fileConstruct.Source);
 
-                           var bright = b.RBright;
-                           var brightness = bright;
+                           var brightness = binder.RBright;
 
                            var ipcToolBrightness = new ImageProcess();
                            ipcToolBrightness.SetImage(srcImag);
@@ -180,7 +165,7 @@ public class ColorAdjustRuntime : ImageRuntime
                   srcImag.Dispose();
                }
                catch (AmAbortException) { throw; }
-               catch (Ie e)
+               catch (UnauthorizedAccessException e)
                {
                   MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.NoFileFound, e.Message); });
                }
@@ -203,18 +188,18 @@ public class ColorAdjustRuntime : ImageRuntime
 
                if (File.Exists(fileConstruct.Destination))
                {
-                  if (b.ResetArchiveFlag) { ToggleFileAttribute(fileConstruct.Destination, FileAttributes.Archive); }
+                  if (binder.ResetArchiveFlag) { ToggleFileAttribute(fileConstruct.Destination, FileAttributes.Archive); }
                }
             }
 
-            if (!string.IsNullOrEmpty(ds)) { dss.Rows.Add(dss.CreateRow(new object[] { fileConstruct.Source, fileConstruct.Destination, fileConstruct.Result, fileConstruct.Error })); }
+            if (!string.IsNullOrEmpty(datasetName)) { dataset.Rows.Add(dataset.CreateRow(new object[] { fileConstruct.Source, fileConstruct.Destination, fileConstruct.Result, fileConstruct.Error })); }
             
             Progress = 85;
          }
             
          Progress = 90;
 
-         if (!string.IsNullOrEmpty(ds)) { CreateDataset(ds, dss); }
+         if (!string.IsNullOrEmpty(datasetName)) { CreateDataset(datasetName, dataset); }
       }
       catch (AmAbortException) { throw; }
       catch (BelveNexException) { throw; }

@@ -11,7 +11,6 @@ using BelveNex.Plugins.Types;
 using BelveNex.Plugins.OCR.Actions;
 using BelveNex.Plugins.OCR.Binders.Image;
 using ImageManager = BelveNex.Utilities.v11.ImageManager;
-using Ie = System.UnauthorizedAccessException;
 using R = BelveNex.Resources.Plugins.OCR.R;
 
 [ActivityRuntime(Executes = typeof(BelveNex.Plugins.OCR.Activities.Image.ConvertActivity))]
@@ -19,18 +18,18 @@ public class ConvertRuntime : ImageRuntime
 {
    protected override void ExecuteStep(ExecuteArgs args)
    {
-      var b = (ConvertBinder) args.Binder;
-      var ds = b.Dataset;
-      var dss = !string.IsNullOrEmpty(ds) ? new DataSet(new[] { "Source", "Destination", "Result", "Message" }) : null;
-      var n = 0;
-      var s = b.RSourceImage;
-      var d = b.RDestinationImage;
-      s = GetInputSourcePath(s);
-      d = GetOutputDestinationPath(d);
-      var files = GetFileList(s, b);
-      n = files.Count;
+      var binder = (ConvertBinder) args.Binder;
+      var datasetName = binder.Dataset;
+      var dataset = !string.IsNullOrEmpty(datasetName) ? new DataSet(new[] { "Source", "Destination", "Result", "Message" }) : null;
+      var fileCount = 0;
+      var inputSourcePath = binder.RSourceImage;
+      var outputDestinationPath = binder.RDestinationImage;
+      inputSourcePath = GetInputSourcePath(inputSourcePath);
+      outputDestinationPath = GetOutputDestinationPath(outputDestinationPath);
+      var files = GetFileList(inputSourcePath, binder);
+      fileCount = files.Count;
 
-      if (n == 0) { Muffle(() => { throw new ActivityException(ImageErrors.NoFileFound, R.NoFilefound_f); }); }
+      if (fileCount == 0) { Muffle(() => { throw new ActivityException(ImageErrors.NoFileFound, R.NoFilefound_f); }); }
 
       Progress = 30;
 
@@ -47,10 +46,10 @@ public class ConvertRuntime : ImageRuntime
                Result = 0,
                IsDirectory = false,
                Source = file,
-               Destination = Path.ChangeExtension(GenerateOutputFileName(s, file, d, b.PreserveFolderStructure), "." + b.ConvertType.ToString().ToLowerInvariant())
+               Destination = Path.ChangeExtension(GenerateOutputFileName(inputSourcePath, file, outputDestinationPath, binder.PreserveFolderStructure), "." + binder.ConvertType.ToString().ToLowerInvariant())
             };
             
-            CheckFileOptions(b, fileConstruct);
+            CheckFileOptions(binder, fileConstruct);
             
             if (fileConstruct.Result == 0)
             {
@@ -67,7 +66,7 @@ public class ConvertRuntime : ImageRuntime
                   if (img != null)
                   {
                      var dest = string.Empty;
-                     switch (b.ConvertType)
+                     switch (binder.ConvertType)
                      {
                         case ConvertType.Bmp:
                            dest = Path.ChangeExtension(fileConstruct.Destination, ".bmp");
@@ -106,7 +105,7 @@ public class ConvertRuntime : ImageRuntime
                      MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.NoFileFound, R.ImangeFilenotExist_f); });
                   }
                }
-               catch (Ie e)
+               catch (UnauthorizedAccessException e)
                {
                   MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.NoFileFound, e.Message); });
                }
@@ -131,18 +130,18 @@ public class ConvertRuntime : ImageRuntime
 
                if (File.Exists(fileConstruct.Destination))
                {
-                  if (b.ResetArchiveFlag) { ToggleFileAttribute(fileConstruct.Destination, FileAttributes.Archive); }
+                  if (binder.ResetArchiveFlag) { ToggleFileAttribute(fileConstruct.Destination, FileAttributes.Archive); }
                }
             }
 
-            if (!string.IsNullOrEmpty(ds)) { dss.Rows.Add(dss.CreateRow(new object[] { fileConstruct.Source, fileConstruct.Destination, fileConstruct.Result, fileConstruct.Error })); }
+            if (!string.IsNullOrEmpty(datasetName)) { dataset.Rows.Add(dataset.CreateRow(new object[] { fileConstruct.Source, fileConstruct.Destination, fileConstruct.Result, fileConstruct.Error })); }
             
             Progress = 85;
          }
             
          Progress = 90;
 
-         if (!string.IsNullOrEmpty(ds)) { CreateDataset(ds, dss); }
+         if (!string.IsNullOrEmpty(datasetName)) { CreateDataset(datasetName, dataset); }
       }
       catch (AmAbortException) { throw; }
       catch (BelveNexException) { throw; }
