@@ -13,8 +13,6 @@ using BelveNex.Resources.Plugins.OCR;
 
 namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
 {
-    using BelveNex.Plugins.OCR.Capture;
-
     [ActivityRuntime(Executes = typeof(CaptureScreenActivity))]
     public class CaptureScreenRuntime : ImageRuntime
     {
@@ -22,7 +20,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
         {
             CaptureScreenBinder binder = (CaptureScreenBinder)args.Binder;
 
-            CaptureType CaptureType = binder.CaptureType;
+            CaptureType captureType = binder.CaptureType;
             string destinationImage = binder.RDestinationImage ?? string.Empty;
             bool overWrite = binder.Overwrite;
             string dataSet = binder.Dataset;
@@ -83,7 +81,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
             {
                 Progress = 50;
 
-                if (CaptureType == CaptureType.PrimaryScreen)
+                if (captureType == CaptureType.PrimaryScreen)
                 {
                     Log(R.ActivityPrimaryScreenCapture, destinationImage);
 
@@ -93,7 +91,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                     width = ScreenCaptureClient.primaryScreenWidth.ToString();
                     height = ScreenCaptureClient.primaryScreenHeight.ToString();
                 }
-                if (CaptureType == CaptureType.VirtualScreen)
+                if (captureType == CaptureType.VirtualScreen)
                 {
                     Log(R.ActivityVirtulaScreenCapture, destinationImage);
 
@@ -103,7 +101,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                     width = Capture.ScreenCaptureClient.virtualScreenWidth.ToString();
                     height = Capture.ScreenCaptureClient.virtualScreenHeight.ToString();
                 }
-                if (CaptureType == CaptureType.ActiveWindow)
+                if (captureType == CaptureType.ActiveWindow)
                 {
                     Log(R.ActivityActiveWindow, destinationImage);
 
@@ -116,7 +114,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                     height = Convert.ToString(ScreenCapture.GetHeightValue());
 
                 }
-                else if (CaptureType == CaptureType.Desktop)
+                else if (captureType == CaptureType.Desktop)
                 {
                     int desktopNumber = binder.RDesktop;
                     Log(R.ActivityDesktop, desktopNumber + 1, destinationImage);
@@ -127,7 +125,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                     width = Capture.ScreenCaptureClient.Width.ToString();
                     height = Capture.ScreenCaptureClient.Height.ToString();
                 }
-                if (CaptureType == CaptureType.Region)
+                if (captureType == CaptureType.Region)
                 {
                     int capturetop = binder.RTop;
                     int captureleft = binder.RLeft;

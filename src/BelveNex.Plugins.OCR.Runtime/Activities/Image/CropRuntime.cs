@@ -19,7 +19,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
         /// <summary>
         ///     Fires each time this step is executed.
         /// </summary>
-        #region OnExecuteStep(ExecuteArgs args)
+        #region ExecuteStep(ExecuteArgs args)
 
         protected override void ExecuteStep(ExecuteArgs args)
         {

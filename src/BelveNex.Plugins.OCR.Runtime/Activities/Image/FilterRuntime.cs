@@ -18,7 +18,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
         
         protected override void ExecuteStep(ExecuteArgs args)
         {
-            var binder = (FilterBinder)(args.Binder);
+            var binder = (FilterBinder)args.Binder;
             
             var datasetName = binder.Dataset;
             
@@ -59,7 +59,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                         Bitmap srcImag = null;
                         try
                         {
-                            srcImag = (Bitmap)(System.Drawing.Image.FromFile(fileConstruct.Source));
+                            srcImag = (Bitmap)System.Drawing.Image.FromFile(fileConstruct.Source);
                             
                             srcImag.OrientImage();
                             Progress = 45;
@@ -102,8 +102,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                         break;
                                     case FilterType.Sharpen:
                                         Log(R.ActivitySharpenAdjust, fileConstruct.Source);
-                                        var percentSharp = binder.RSharp;
-                                        var Sharp = (double)percentSharp;
+                                        var sharp = binder.RSharp;
                                         
                                         var ips = new ImageProcess();
                                         ips.SetImage(srcImag);
@@ -111,7 +110,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                         ThreadExecution.Execute(() =>
                                         {
                                             
-                                            ips.ApplySharpen(Sharp);
+                                            ips.ApplySharpen(sharp);
                                             Bitmap bmSharpImage = ips.GetImage();
                                             var dstFormat = ImageClient.ImageClient.GetImageFormat(fileConstruct.Destination);
                                             bmSharpImage.Save(fileConstruct.Destination, dstFormat);
@@ -120,14 +119,13 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                         break;
                                     case FilterType.Smooth:
                                         Log(R.ActivitySmoothAdjust, fileConstruct.Source);
-                                        var percentSmooth = binder.RSmooth;
-                                        var Smooth = (double)percentSmooth;
+                                        var smooth = binder.RSmooth;
                                         
                                         var ipSmooth = new ImageProcess();
                                         ipSmooth.SetImage(srcImag);
                                         ThreadExecution.Execute(() =>
                                         {
-                                            ipSmooth.ApplySmooth(Smooth);
+                                            ipSmooth.ApplySmooth(smooth);
                                             Bitmap bmSmoothImage = ipSmooth.GetImage();
                                             var dstFormat = ImageClient.ImageClient.GetImageFormat(fileConstruct.Destination);
                                             bmSmoothImage.Save(fileConstruct.Destination, dstFormat);
@@ -136,14 +134,13 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                         break;
                                     case FilterType.GaussianBlur:
                                         Log(R.ActivityFilterImage, FilterType.GaussianBlur.ToString(), fileConstruct.Destination);
-                                        const double peak = (double)11;
-                                        var peakValue = peak;
+                                        const double peak = 11;
                                         
                                         var ipg = new ImageProcess();
                                         ipg.SetImage(srcImag);
                                         ThreadExecution.Execute(() =>
                                         {
-                                            ipg.ApplyGaussianBlur(peakValue);
+                                            ipg.ApplyGaussianBlur(peak);
                                             Bitmap bmGaussblurImage = ipg.GetImage();
                                             
                                             var dstFormat = ImageClient.ImageClient.GetImageFormat(fileConstruct.Destination);
@@ -153,8 +150,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                         break;
                                     case FilterType.MeanRemoval:
                                         Log(R.ActivityFilterImage, FilterType.MeanRemoval.ToString(),fileConstruct.Destination);
-                                        const double widthM = (double)9;
-                                        var width = widthM;
+                                        const double width = 9;
                                         
                                         var ipm = new ImageProcess();
                                         ipm.SetImage(srcImag);
@@ -170,8 +166,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                         break;
                                     case FilterType.EmbossLaplascian:
                                         Log(R.ActivityFilterImage, FilterType.EmbossLaplascian.ToString(), fileConstruct.Destination);
-                                        const double widthE = 4;
-                                        var widthEmboss = widthE;
+                                        const double widthEmboss = 4;
                                         
                                         var ipe = new ImageProcess();
                                         ipe.SetImage(srcImag);

@@ -39,11 +39,11 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
             string outputY = string.Empty;
             int fileCount = 0;
 
-            string FinImageName = binder.RNeedleImage;
+            string needleImage = binder.RNeedleImage;
 
-            FinImageName = GetInputSourcePath(FinImageName);
+            needleImage = GetInputSourcePath(needleImage);
 
-            List<string> listOfFiles = GetFileList(FinImageName, (FileOptionsImageRecoBinder)binder);
+            List<string> listOfFiles = GetFileList(needleImage, binder);
 
             fileCount = listOfFiles.Count;
 
@@ -53,7 +53,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
             {
                 foreach (var file in listOfFiles)
                 {
-                    if (IsTaskAborting) throw new Plugins.Runtime.AmAbortException();
+                    if (IsTaskAborting) throw new AmAbortException();
                     isFound = "False"; outputX = string.Empty; outputY = string.Empty;
 
                     Progress = 45;
@@ -99,8 +99,8 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                     isFound = "True";
                                     if (binder.SearchBitmapPosition == SearchBitmapPosition.Center)
                                     {
-                                        int outputx = rect1.X + (Convert.ToInt32(bitmapImageSubset.Width) / 2);
-                                        int outputy = rect1.Y + (Convert.ToInt32(bitmapImageSubset.Height) / 2);
+                                        int outputx = rect1.X + (bitmapImageSubset.Width / 2);
+                                        int outputy = rect1.Y + (bitmapImageSubset.Height / 2);
                                         outputX = outputx.ToString();
                                         outputY = outputy.ToString();
                                     }
@@ -110,7 +110,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                         outputY = rect1.Y.ToString();
                                     }
                                 }
-                                dsOutput.Rows.Add(dsOutput.CreateRow(binder.RHaystackImage.ToString()
+                                dsOutput.Rows.Add(dsOutput.CreateRow(binder.RHaystackImage
                                     , bitmapImageEntire.Width.ToString()
                                     , bitmapImageEntire.Height.ToString()
                                     , fileName
@@ -158,7 +158,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                 }
                 Progress = 90;
             }
-            catch (Plugins.Runtime.AmAbortException)
+            catch (AmAbortException)
             {
                 throw;
             }

@@ -72,7 +72,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                             this.Progress = 55;
                             if (sourceImg != null)
                             {
-                                if (binder.InsertType == (InsertType)InsertType.Image)
+                                if (binder.InsertType == InsertType.Image)
                                 {
                                     string overlayImage = binder.ROverlayImage;
 
@@ -138,7 +138,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                     }
                                 }
 
-                                if (binder.InsertType == (InsertType)InsertType.String)
+                                if (binder.InsertType == InsertType.String)
                                 {
                                     OverlayImageConstruct overlayImageConstruct = new OverlayImageConstruct();
                                     overlayImageConstruct.SourceImage = fileConstruct.Source;

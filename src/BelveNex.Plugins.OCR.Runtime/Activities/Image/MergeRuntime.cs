@@ -90,7 +90,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
 
                             if (srcImag != null)
                             {
-                                if (binder.MergeType == (FlipType)FlipType.Horizontal)
+                                if (binder.MergeType == FlipType.Horizontal)
                                 {
                                     ThreadExecution.Execute(new ThreadExecution.Function(() =>
                                     {
@@ -104,7 +104,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                     }), this);
                                 }
 
-                                if (binder.MergeType == (FlipType)FlipType.Vertical)
+                                if (binder.MergeType == FlipType.Vertical)
                                 {
                                     ThreadExecution.Execute(new ThreadExecution.Function(() =>
                                     {

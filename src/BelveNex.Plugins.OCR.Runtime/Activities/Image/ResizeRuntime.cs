@@ -42,7 +42,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
 
             int width, height;
             int resizedW, resizedH;
-            Double percentage, resizedWD, resizedHD, cWidth, cHeight, dWidth, dHeight;
+            Double percentage, resizedWD, resizedHD, dWidth, dHeight;
             
             try
             {
@@ -67,12 +67,12 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
 
                     if (fileConstruct.Result == (int)ResultCodes.Success)
                     {
-                        Bitmap b = null;
+                        Bitmap srcImag = null;
                         try
                         {
-                            b = (Bitmap)System.Drawing.Image.FromFile(fileConstruct.Source);
+                            srcImag = (Bitmap)System.Drawing.Image.FromFile(fileConstruct.Source);
                             Progress = 45;            
-                            if (b != null)
+                            if (srcImag != null)
                             {
                                 //Resize By Height or Width
                                 if (binder.ResizeType == ResizeType.ByResolution)
@@ -106,10 +106,8 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                     percentage = binder.RPercentage;
                                     Log(R.ActivityResizingbyPercentage, fileConstruct.Source, binder.RPercentage);
 
-                                    cWidth = b.Width;
-                                    cHeight = b.Height;
-                                    dWidth = Convert.ToDouble(cWidth);
-                                    dHeight = Convert.ToDouble(cHeight);
+                                    dWidth = srcImag.Width;
+                                    dHeight = srcImag.Height;
                                     resizedWD = dWidth * (percentage / 100);
                                     resizedHD = dHeight * (percentage / 100);
                                     resizedW = Convert.ToInt32(resizedWD);
@@ -136,7 +134,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                 //Resize By Target Disk Usage
                                 if (binder.ResizeType == ResizeType.ByDiskSpace)
                                 {
-                                    int targetFileSize = Convert.ToInt32(binder.RDiskSize);
+                                    int targetFileSize = binder.RDiskSize;
                                     Double requiredFileSizeD = Convert.ToDouble(targetFileSize);
 
                                     Log(R.ActivityResizingbyDisksize, fileConstruct.Source, targetFileSize.ToString());
@@ -151,10 +149,8 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                         MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.Filesizegreater, R.Filesizegreater); });
                                     }
 
-                                    cWidth = b.Width;
-                                    cHeight = b.Height;
-                                    dWidth = Convert.ToDouble(cWidth);
-                                    dHeight = Convert.ToDouble(cHeight);
+                                    dWidth = srcImag.Width;
+                                    dHeight = srcImag.Height;
 
                                     for (int i = 100; i > 2; i--)
                                     {
@@ -204,7 +200,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                             {
                                 MuffleFile(fileConstruct, () => { throw new ActivityException(ImageErrors.ImangeFilenotExist, R.ImangeFilenotExist_f, fileConstruct.Source); });
                             }
-                            b.Dispose();
+                            srcImag.Dispose();
 
                         }
                         catch (UnauthorizedAccessException e)
@@ -233,7 +229,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                         }
                         finally
                         {
-                            b?.Dispose();
+                            srcImag?.Dispose();
                         }
                         if (File.Exists(fileConstruct.Destination))
                         {

@@ -19,7 +19,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
         /// <summary>
         ///     Fires each time this step is executed.
         /// </summary>
-        #region OnExecuteStep(ExecuteArgs args)
+        #region ExecuteStep(ExecuteArgs args)
 
         protected override void ExecuteStep(ExecuteArgs args)
         {
@@ -54,7 +54,6 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                     if (fileConstruct.Result == 0)
                     {
                         //Try catch Start for the rotate operation
-                        int num;
                         Bitmap srcImag = null;
                         try
                         {
@@ -102,14 +101,13 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                 }
                                 if (binder.RotateType == RotateType.Dynamic)
                                 {
-                                    num = binder.RCustomDegree;
-                                    float cAngle = num;
-                                    Log(R.ActivingRotatingImageFilesCustom, fileConstruct.Source, num, fileConstruct.Destination);
+                                    int degree = binder.RCustomDegree;
+                                    Log(R.ActivingRotatingImageFilesCustom, fileConstruct.Source, degree, fileConstruct.Destination);
                                     try
                                     {
                                         ThreadExecution.Execute(delegate
                                         {
-                                            Bitmap eImage = BelveNex.Plugins.OCR.ImageClient.ImageClient.RotateImg(srcImag, cAngle);
+                                            Bitmap eImage = BelveNex.Plugins.OCR.ImageClient.ImageClient.RotateImg(srcImag, degree);
                                             eImage.Save(fileConstruct.Destination);
                                             eImage.Dispose();
                                         }, this);
@@ -130,7 +128,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                                     try
                                     {
                                         Deskew d = new Deskew(srcImag);
-                                        float dewskewAngle = (float)(d.GetSkewAngle());
+                                        float dewskewAngle = (float)d.GetSkewAngle();
                                         ThreadExecution.Execute(delegate
                                         {
                                             Bitmap eImage = BelveNex.Plugins.OCR.ImageClient.ImageClient.RotateImgDeskew(srcImag, -dewskewAngle);
