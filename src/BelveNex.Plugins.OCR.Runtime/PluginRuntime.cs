@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using BelveNex.Plugins;
 using BelveNex.Plugins.Runtime;
 
 namespace BelveNex.Plugins.OCR.Runtime

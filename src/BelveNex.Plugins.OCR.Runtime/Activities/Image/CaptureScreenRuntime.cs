@@ -1,4 +1,3 @@
-using BelveNex.Plugins;
 using BelveNex.Plugins.OCR.Activities.Image;
 using BelveNex.Plugins.OCR.Actions;
 using BelveNex.Plugins.OCR.Binders.Image;

@@ -4,7 +4,6 @@ using System;
 using System.Drawing;
 using System.IO;
 
-using BelveNex.Plugins;
 using BelveNex.Plugins.Runtime;
 using BelveNex.Plugins.Types;
 using BelveNex.Plugins.OCR.Actions;

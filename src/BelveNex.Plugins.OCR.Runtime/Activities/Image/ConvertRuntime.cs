@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 
-using BelveNex.Plugins;
 using BelveNex.Plugins.Runtime;
 using BelveNex.Plugins.Types;
 using BelveNex.Plugins.OCR.Actions;

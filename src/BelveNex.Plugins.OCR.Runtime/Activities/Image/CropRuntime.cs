@@ -8,7 +8,6 @@ using BelveNex.Plugins.OCR.Actions;
 using BelveNex.Plugins.OCR.Binders.Image;
 using BelveNex.Plugins.OCR.Activities.Image;
 using BelveNex.Resources.Plugins.OCR;
-using BelveNex.Plugins.OCR.ImageClient;
 using BelveNex.Utilities.v11;
 
 namespace BelveNex.Plugins.OCR.Runtime.Activities.Image

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using BelveNex.Plugins.OCR.Actions;
 using BelveNex.Plugins.OCR.Activities.Image;

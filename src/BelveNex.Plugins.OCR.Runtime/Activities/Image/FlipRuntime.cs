@@ -1,10 +1,8 @@
 using BelveNex.Plugins.OCR.Activities.Image;
-using BelveNex.Plugins.OCR.ImageClient;
 using BelveNex.Plugins.OCR.Actions;
 using BelveNex.Plugins.OCR.Binders.Image;
 using BelveNex.Plugins.Runtime;
 using BelveNex.Plugins.Types;
-using BelveNex.Utilities.v11;
 using BelveNex.Resources.Plugins.OCR;
 using System;
 using System.Collections.Generic;

@@ -1,8 +1,6 @@
-using BelveNex.Plugins;
 using BelveNex.Plugins.OCR.Activities.Image;
 using BelveNex.Plugins.OCR.Actions;
 using BelveNex.Plugins.OCR.Binders.Image;
-using BelveNex.Plugins.OCR.ImageClient;
 using BelveNex.Plugins.Runtime;
 using BelveNex.Plugins.Types;
 using BelveNex.Utilities.v11;

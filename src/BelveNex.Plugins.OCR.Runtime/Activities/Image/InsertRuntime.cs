@@ -4,9 +4,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
     using System.Collections.Generic;
     using System.Drawing;
     using System.IO;
-    using System.Resources;
     using BelveNex.Plugins.Runtime;
-    using BelveNex.Plugins.OCR.Activities;
     using BelveNex.Plugins.OCR.Activities.Image;
     using BelveNex.Plugins.OCR.Binders.Image;
     using Resources.Plugins.OCR;
@@ -14,8 +12,6 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
     using BelveNex.Plugins.OCR.ImageClient;
     using BelveNex.Plugins.OCR.Actions;
     using BelveNex.Utilities.v11;
-    using BelveNex.Plugins;
-    using System.Reflection;
 
     [ActivityRuntime(Executes = typeof(BelveNex.Plugins.OCR.Activities.Image.InsertActivity))]
     public class InsertRuntime : ImageRuntime

@@ -4,10 +4,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
     using System.Collections.Generic;
     using System.Drawing;
     using System.IO;
-    using System.Resources;
-    using System.Reflection;
     using BelveNex.Plugins.Runtime;
-    using BelveNex.Plugins.OCR.Activities;
     using BelveNex.Plugins.OCR.Activities.Image;
     using BelveNex.Plugins.OCR.Binders.Image;
     using Resources.Plugins.OCR;
@@ -15,7 +12,6 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
     using BelveNex.Plugins.OCR.ImageClient;
     using BelveNex.Plugins.OCR.Actions;
     using BelveNex.Utilities.v11;
-    using BelveNex.Plugins;
 
     [ActivityRuntime(Executes = typeof(BelveNex.Plugins.OCR.Activities.Image.MergeActivity))]
     public class MergeRuntime : ImageRuntime

@@ -6,9 +6,7 @@ using System.IO;
 using BelveNex.Plugins.OCR.Actions;
 using BelveNex.Plugins.OCR.Binders.Image;
 using BelveNex.Plugins.OCR.Activities.Image;
-using BelveNex.Plugins.OCR.ImageClient;
 using BelveNex.Plugins.Runtime;
-using BelveNex.Plugins;
 using BelveNex.Plugins.Types;
 using BelveNex.Resources.Plugins.OCR;
 
