@@ -67,9 +67,9 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.OCR
 
             string filter = binder.Filter;
             bool matchCase = binder.MatchCase;
-            string resultVariable = binder.RResultDataset;
+            string resultDataset = binder.RResultDataset;
 
-            Log(R.ActivityRunningOCRGetLines, imagePath, resultVariable);
+            Log(R.ActivityRunningOCRGetLines, imagePath, resultDataset);
             Progress = 30;
 
             DataSet result = null;
@@ -107,7 +107,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.OCR
                 throw new ActivityException(OCRErrors.UnknownError, R.ErrorOcrFailed_f, ex.Message);
             }
 
-            CreateDataset(resultVariable, result);
+            CreateDataset(resultDataset, result);
 
             Progress = 90;
         }
