@@ -42,7 +42,7 @@ public class ColorAdjustRuntime : ImageRuntime
             
             var fileConstruct = new FileConstruct
             {
-               Result = 0,
+               Result = (int)ResultCodes.Success,
                IsDirectory = false,
                Source = file,
                Destination = GenerateOutputFileName(inputSourcePath, file, outputDestinationPath, binder.PreserveFolderStructure)
@@ -50,7 +50,7 @@ public class ColorAdjustRuntime : ImageRuntime
             
             CheckFileOptions(binder, fileConstruct);
             
-            if (fileConstruct.Result == 0)
+            if (fileConstruct.Result == (int)ResultCodes.Success)
             {
                Bitmap srcImag = null;
 

@@ -42,7 +42,7 @@ public class ConvertRuntime : ImageRuntime
             
             var fileConstruct = new FileConstruct
             {
-               Result = 0,
+               Result = (int)ResultCodes.Success,
                IsDirectory = false,
                Source = file,
                Destination = Path.ChangeExtension(GenerateOutputFileName(inputSourcePath, file, outputDestinationPath, binder.PreserveFolderStructure), "." + binder.ConvertType.ToString().ToLowerInvariant())
@@ -50,7 +50,7 @@ public class ConvertRuntime : ImageRuntime
             
             CheckFileOptions(binder, fileConstruct);
             
-            if (fileConstruct.Result == 0)
+            if (fileConstruct.Result == (int)ResultCodes.Success)
             {
                Bitmap img = null;
                

@@ -45,7 +45,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                     Progress = 40;
                     var fileConstruct = new FileConstruct
                     {
-                        Result = 0,
+                        Result = (int)ResultCodes.Success,
                         IsDirectory = false,
                         Source = source,
                         Destination = GenerateOutputFileName(inputSourcePath, source, inputDestinationPath, binder.PreserveFolderStructure)
@@ -53,7 +53,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                     
                     CheckFileOptions(binder, fileConstruct);
                     
-                    if (fileConstruct.Result == 0)
+                    if (fileConstruct.Result == (int)ResultCodes.Success)
                     {
                         Bitmap srcImag = null;
                         try

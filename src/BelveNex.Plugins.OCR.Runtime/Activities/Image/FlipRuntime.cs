@@ -48,7 +48,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                     Progress = 45;
                     //Initialize construct
                     FileConstruct fileConstruct = new FileConstruct();
-                    fileConstruct.Result = 0;
+                    fileConstruct.Result = (int)ResultCodes.Success;
                     fileConstruct.IsDirectory = false;
                     fileConstruct.Source = file;
                     fileConstruct.Destination = GenerateOutputFileName(inputSourcePath, file, outputDestinationPath, binder.PreserveFolderStructure);
@@ -57,7 +57,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                     //Check File Options
                     CheckFileOptions(binder, fileConstruct);
 
-                    if (fileConstruct.Result == 0)
+                    if (fileConstruct.Result == (int)ResultCodes.Success)
                     {
                         Bitmap srcImag = null;
                         try

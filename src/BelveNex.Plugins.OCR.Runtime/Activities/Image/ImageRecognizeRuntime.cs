@@ -58,11 +58,11 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
 
                     //Source file construct
                     FileConstruct fileConstruct = new FileConstruct();
-                    fileConstruct.Result = 0;
+                    fileConstruct.Result = (int)ResultCodes.Success;
                     fileConstruct.IsDirectory = false;
                     fileConstruct.Source = file;
 
-                    if (fileConstruct.Result == 0)
+                    if (fileConstruct.Result == (int)ResultCodes.Success)
                     {
                         Bitmap bitmapImageEntire = null;
                         Bitmap bitmapImageSubset = null;

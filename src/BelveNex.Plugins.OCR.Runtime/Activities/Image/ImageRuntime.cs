@@ -345,7 +345,7 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                 }
                 catch (ActivityException e)
                 {
-                    if (fileConstruct.Result == 0)
+                    if (fileConstruct.Result == (int)ResultCodes.Success)
                     {
                         fileConstruct.Result = Convert.ToInt32(e.Code);
                         fileConstruct.Error = e.Message;

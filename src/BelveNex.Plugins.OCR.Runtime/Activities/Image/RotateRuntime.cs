@@ -46,12 +46,12 @@ namespace BelveNex.Plugins.OCR.Runtime.Activities.Image
                         throw new AmAbortException();
                     Progress = 40;
                     FileConstruct fileConstruct = new FileConstruct();
-                    fileConstruct.Result = 0;
+                    fileConstruct.Result = (int)ResultCodes.Success;
                     fileConstruct.IsDirectory = false;
                     fileConstruct.Source = file;
                     fileConstruct.Destination = GenerateOutputFileName(sourceImage, file, destinationImage, binder.PreserveFolderStructure);
                     CheckFileOptions(binder, fileConstruct);
-                    if (fileConstruct.Result == 0)
+                    if (fileConstruct.Result == (int)ResultCodes.Success)
                     {
                         //Try catch Start for the rotate operation
                         Bitmap srcImag = null;
